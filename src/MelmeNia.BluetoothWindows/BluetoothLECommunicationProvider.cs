@@ -131,6 +131,8 @@ namespace MelmeNia.BluetoothWindows
                                         Characteristics = characteristic,
                                     };
 
+                                    tmpDevices.Add(realDevice);
+
                                     realDevice.Characteristics.ValueChanged += (sender, args) =>
                                     {
                                         DataReader dataReader = DataReader.FromBuffer(args.CharacteristicValue);
@@ -183,7 +185,7 @@ namespace MelmeNia.BluetoothWindows
                         }
                         else
                         {
-                            var bytes = Encoding.ASCII.GetBytes(tuple.Item1);
+                            var bytes = Encoding.ASCII.GetBytes(tuple.Item1 + "\n");
                             var count = (bytes.Length + 19) / 20;
 
                             for(int i = 0; i < count; i++)
@@ -213,7 +215,7 @@ namespace MelmeNia.BluetoothWindows
                 try { task.WaitWithoutInlining(); } catch { };
 
             foreach (var device in devices)
-                device.BluetoothDevice.Dispose();
+                device.BluetoothDevice?.Dispose();
         }
 
         public override List<BluetoothLEDevice> SearchDevices()
