@@ -221,17 +221,21 @@ namespace Windows.Devices.Bluetooth.Advertisement
 			filter = advertisementFilter;
 		}
 
-		//ble robots advertise their 16-bit service list (data type 3): E0 FF
+		//ble robots advertise their 16-bit service list (data type 3): E0 FF,
+		//again every second until the watcher stops
 		public void Start()
 		{
 			started = true;
 			var serviceList = new byte[] { 0xE0, 0xFF };
 			foreach (var robot in Robots.InRange().Where(r => r.Value == "ble"))
 				if (filter.BytePatterns.All(p => p.DataType == 3 && serviceList.Skip(p.Offset).Take((int)p.Data.Length).SequenceEqual(((ByteBuffer)p.Data).Bytes)))
-					Task.Run(() =>
+					Task.Run(async () =>
 					{
-						if (started)
+						while (started)
+						{
 							Received?.Invoke(this, new BluetoothLEAdvertisementReceivedEventArgs { BluetoothAddress = robot.Key, BluetoothAddressType = BluetoothAddressType.Public });
+							await Task.Delay(1000);
+						}
 					});
 		}
 

@@ -42,14 +42,17 @@ namespace MelmeNia.BluetoothWindows.Tests
 		[Fact]
 		public void SearchFindsEachSerialPortRobotOnceAndClosesOnlyTemporaryOnes()
 		{
-			var registered = Connect("00A1B2C3D4E5");
+			//an address with ':' is the same robot
+			var registered = Connect("00:A1:B2:C3:D4:E5");
+			//a robot without the serial port service, tried twice
+			Connect("665544332211").Init();
 			var found = provider.SearchDevices();
-			Assert.Equal(new[] { "00A1B2C3D4E5", "0A0B0C0D0E0F" }, found.Select(d => d.Address).OrderBy(a => a));
+			Assert.Equal(new[] { "00A1B2C3D4E5", "0A0B0C0D0E0F" }, found.Select(d => d.BluetoothAddress.ToString()).OrderBy(a => a));
 			Assert.Contains(registered, found);
 			//the registered device stays open, the temporary one is closed
 			provider.Send("stop", registered);
-			SpinWait.SpinUntil(() => received.Contains("00A1B2C3D4E5: stop"), 5000);
-			Assert.Contains("00A1B2C3D4E5: stop", received);
+			SpinWait.SpinUntil(() => received.Contains("00:A1:B2:C3:D4:E5: stop"), 5000);
+			Assert.Contains("00:A1:B2:C3:D4:E5: stop", received);
 			Assert.Throws<ObjectDisposedException>(() => found.Single(d => d != registered).StreamWriter.WriteLine("stop"));
 			provider.Dispose();
 		}
@@ -62,6 +65,10 @@ namespace MelmeNia.BluetoothWindows.Tests
 			provider.Send("forward 10", absent);
 			Thread.Sleep(1000);
 			Assert.Empty(received);
+			//the failed send stops no later one
+			provider.Send("turn left", Connect("00A1B2C3D4E5"));
+			SpinWait.SpinUntil(() => received.Count == 1, 5000);
+			Assert.Equal(new[] { "00A1B2C3D4E5: turn left" }, received);
 			provider.Dispose();
 		}
 

@@ -53,6 +53,10 @@ namespace MelmeNia.BluetoothWindows.Tests
 			provider.Send("forward 10", absent);
 			Thread.Sleep(1000);
 			Assert.Empty(received);
+			//the failed send stops no later one
+			provider.Send("turn left", Connect("C0FFEE123456"));
+			SpinWait.SpinUntil(() => received.Count == 1, 5000);
+			Assert.Equal(new[] { "C0FFEE123456: turn left\n" }, received);
 			provider.Dispose();
 		}
 	}

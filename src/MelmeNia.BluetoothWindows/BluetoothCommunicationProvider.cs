@@ -56,7 +56,8 @@ namespace MelmeNia.BluetoothWindows
                 //start receving loop
                 tasks.Add(ReceivingLoop(device).WithCancellation(cancellationTokenSource.Token));
             }
-            catch { }
+            //not connected: unregister, so that a retry registers it once
+            catch { devices.Remove(device); }
 		}
 
 		//send raw text for all clients
@@ -83,11 +84,11 @@ namespace MelmeNia.BluetoothWindows
                             foreach(var deviceInfo in devices)
                             {
 								//does device exist?
-								var device = this.devices.SingleOrDefault(d => d.Address == deviceInfo.DeviceAddress.ToString());
+								var device = this.devices.SingleOrDefault(d => d.BluetoothAddress.ToString() == deviceInfo.DeviceAddress.ToString());
 								//yes, just write the data
 								if (device!=null)
 								{
-									device.StreamWriter.WriteLine(f.Item1);
+									try { device.StreamWriter.WriteLine(f.Item1); } catch { }
 									continue;
 								}
 
@@ -117,7 +118,7 @@ namespace MelmeNia.BluetoothWindows
                             }
                         }
                         else
-                            await f.Item2.StreamWriter.WriteLineAsync(f.Item1);
+                            try { await f.Item2.StreamWriter.WriteLineAsync(f.Item1); } catch { }
                     }
                 }
             }

@@ -105,9 +105,15 @@ namespace MelmeNia.BluetoothWindows
                             {
                                 BytePatterns = { new BluetoothLEAdvertisementBytePattern(3, 0, new byte[] { 0xE0, 0xFF }.AsBuffer()) }
                             });
+                            //a device advertises again and again: connect to each once
+                            var seen = new HashSet<ulong>();
 
                             watcher.Received += async (sender, args) =>
                             {
+                                lock (seen)
+                                    if (!seen.Add(args.BluetoothAddress))
+                                        return;
+
                                 try
                                 {
                                     Debug.WriteLine(new InTheHand.Net.BluetoothAddress(args.BluetoothAddress).ToString());
@@ -192,7 +198,7 @@ namespace MelmeNia.BluetoothWindows
                             {
                                 var toSend = bytes.Skip(20 * i).Take(20).ToArray();
 
-                                await tuple.Item2.Characteristics.WriteValueAsync(toSend.AsBuffer());
+                                try { await tuple.Item2.Characteristics.WriteValueAsync(toSend.AsBuffer()); } catch { }
 
                                 toSend = null;
                             }
