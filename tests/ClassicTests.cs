@@ -72,7 +72,7 @@ namespace MelmeNia.BluetoothWindows.Tests
 			provider.Dispose();
 		}
 
-		//job 5, for both providers: nothing reaches a robot after Dispose
+		//both providers: nothing reaches a robot after Dispose
 		[Fact]
 		public void DisposeClosesTheDevices()
 		{
