@@ -73,7 +73,7 @@ namespace MelmeNia.BluetoothWindows
 
             try
             {
-                var bluetoothDevice = device.BluetoothDevice = await Windows.Devices.Bluetooth.BluetoothLEDevice.FromBluetoothAddressAsync(device.BluetoothAddress);
+                device.BluetoothDevice = await Windows.Devices.Bluetooth.BluetoothLEDevice.FromBluetoothAddressAsync(device.BluetoothAddress);
 
                 var serviceResult = await device.BluetoothDevice.GetGattServicesForUuidAsync(Guid.Parse("0000FFE0-0000-1000-8000-00805F9B34FB"));
                 var charResult = await serviceResult.Services.Single().GetCharacteristicsForUuidAsync(Guid.Parse("0000FFE1-0000-1000-8000-00805F9B34FB"));
