@@ -124,8 +124,8 @@ namespace MelmeNia.BluetoothWindows
 
                                     Debug.WriteLine(servicesResult.Services.Count);
 
-                                    var serviceResult = servicesResult.Services.Single(s => s.Uuid == Guid.Parse("0000FFE0-0000-1000-8000-00805F9B34FB"));
-                                    var charResult = await serviceResult.GetCharacteristicsAsync();
+                                    var service = servicesResult.Services.Single(s => s.Uuid == Guid.Parse("0000FFE0-0000-1000-8000-00805F9B34FB"));
+                                    var charResult = await service.GetCharacteristicsAsync();
 
                                     var characteristic = charResult.Characteristics.Single();
 
