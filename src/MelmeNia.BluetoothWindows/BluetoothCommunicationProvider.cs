@@ -68,12 +68,12 @@ namespace MelmeNia.BluetoothWindows
                 while (true)
                 {
                     //get new element to send
-                    var f = await outgoingQueue.DequeueAsync();
+                    var tuple = await outgoingQueue.DequeueAsync();
                     //if found, send it
-                    if (f != null)
+                    if (tuple != null)
                     {
                         //nobody wants it?
-                        if (f.Item2 == null)
+                        if (tuple.Item2 == null)
                         {
                             //make client
                             BluetoothClient client = new BluetoothClient();
@@ -88,7 +88,7 @@ namespace MelmeNia.BluetoothWindows
 								//yes, just write the data
 								if (device!=null)
 								{
-									try { device.StreamWriter.WriteLine(f.Item1); } catch { }
+									try { device.StreamWriter.WriteLine(tuple.Item1); } catch { }
 									continue;
 								}
 
@@ -111,14 +111,14 @@ namespace MelmeNia.BluetoothWindows
                                         //start new receiving loop for this client
                                         tmpTasks.Add(ReceivingLoop(device).WithCancellation(tmpCancellationTokenSource.Token));
                                         //send data
-                                        await device.StreamWriter.WriteLineAsync(f.Item1);
+                                        await device.StreamWriter.WriteLineAsync(tuple.Item1);
                                     }
                                     catch { }
                                 }
                             }
                         }
                         else
-                            try { await f.Item2.StreamWriter.WriteLineAsync(f.Item1); } catch { }
+                            try { await tuple.Item2.StreamWriter.WriteLineAsync(tuple.Item1); } catch { }
                     }
                 }
             }
